@@ -198,6 +198,22 @@ namespace AlriLio {
       return r;
     }
 
+    // For the installer and the wizard: whether the app runs from its folders, and ending it.
+    public bool AppRunning () {
+      Prepare ();
+      return Running (Targets ()).Count > 0;
+    }
+
+    public void CloseApp () {
+      Prepare ();
+      StopApp (Targets ());
+    }
+
+    void Prepare () {
+      man = Kit.Load (c);
+      g = new Guard (c, man);
+    }
+
     // Asks for administrator rights once, passing the list it could not remove.
     void Elevate () {
       // Missing paths are dropped, but HKLM entries are kept because Exists only looks at the file

@@ -184,8 +184,9 @@ namespace BrisaZo.Desktop.Setup
             if (n == null) return what + " could not be read (\"" + value + "\").";
             // After Norm, a drive root such as "C:\" becomes "c:", which has length 2 and no
             // backslash. A share such as "\\srv\share" splits into two parts after the leading
-            // "\\", so it also counts as a root.
-            if (n.Length <= 2 || n.IndexOf('\\') < 0 || (n.StartsWith(@"\\", StringComparison.Ordinal) && n.Substring(2).Split('\\').Length <= 2))
+            // "\\", so it also counts as a root. Under Mono the drive resolves to a folder of the
+            // working folder, so a name ending in ':' is a drive root too.
+            if (n.Length <= 2 || n.IndexOf('\\') < 0 || n.EndsWith(":", StringComparison.Ordinal) || (n.StartsWith(@"\\", StringComparison.Ordinal) && n.Substring(2).Split('\\').Length <= 2))
                 return what + " may not be a drive or share root (\"" + value + "\").";
             foreach (var p in realPlaces ?? new string[0])
             {
