@@ -28,8 +28,7 @@ namespace AlriLio {
     string Why (string path) {
       if (!SetupArgs.IsFullPath (path)) return "not a full path";
       var n = SetupArgs.Norm (path);
-      if (n == null || n.EndsWith (":") || n.StartsWith (@"\\") && n.Substring (2).Split ('\\').Length <= 2)
-        return "a drive or file-system root";
+      if (n == null || SetupArgs.IsRoot (n)) return "a drive or file-system root";
       if (new[] { c.LocalRoot, c.RoamingRoot, c.TempRoot, c.Profile }.Any (r => P.Under (r, path)))
         return "a root folder of this user, or above one";
       if (P.Same (path, Kit.Desktop (c)) || P.Same (path, Kit.StartMenu (c))) return "the Desktop or Start Menu folder";

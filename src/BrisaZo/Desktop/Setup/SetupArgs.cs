@@ -177,16 +177,22 @@ namespace BrisaZo.Desktop.Setup
         /// </summary>
         static bool Overlaps(string a, string b) { return a == b || a.StartsWith(b + @"\", StringComparison.Ordinal) || b.StartsWith(a + @"\", StringComparison.Ordinal); }
 
+        /// <summary>A drive or share root, in the form Norm gives.</summary>
+        public static bool IsRoot(string n)
+        {
+            // After Norm, a drive root such as "C:\" becomes "c:", which has length 2 and no
+            // backslash. A share such as "\\srv\share" splits into two parts after the leading
+            // "\\", so it also counts as a root. Under Mono the drive resolves to a folder of the
+            // working folder, so a name ending in ':' is a drive root too.
+            return n.Length <= 2 || n.IndexOf('\\') < 0 || n.EndsWith(":", StringComparison.Ordinal) || (n.StartsWith(@"\\", StringComparison.Ordinal) && n.Substring(2).Split('\\').Length <= 2);
+        }
+
         static string CheckFolder(string what, string value, string[] realPlaces)
         {
             if (!IsFullPath(value)) return what + " must be a full folder path (it was \"" + value + "\").";
             var n = Norm(value);
             if (n == null) return what + " could not be read (\"" + value + "\").";
-            // After Norm, a drive root such as "C:\" becomes "c:", which has length 2 and no
-            // backslash. A share such as "\\srv\share" splits into two parts after the leading
-            // "\\", so it also counts as a root. Under Mono the drive resolves to a folder of the
-            // working folder, so a name ending in ':' is a drive root too.
-            if (n.Length <= 2 || n.IndexOf('\\') < 0 || n.EndsWith(":", StringComparison.Ordinal) || (n.StartsWith(@"\\", StringComparison.Ordinal) && n.Substring(2).Split('\\').Length <= 2))
+            if (IsRoot(n))
                 return what + " may not be a drive or share root (\"" + value + "\").";
             foreach (var p in realPlaces ?? new string[0])
             {
