@@ -53,8 +53,8 @@ namespace BrisaZo.Desktop.Setup
         /// </summary>
         public static List<string> Values(string[] args, string name)
         {
-            var outV = new List<string>();
-            if (args == null) { return outV; }
+            var values = new List<string>();
+            if (args == null) { return values; }
             for (var i = 0; i < args.Length; i++)
             {
                 var a = args[i];
@@ -66,7 +66,7 @@ namespace BrisaZo.Desktop.Setup
                     // Whitespace is trimmed on both sides of the quotes, so ' "C:\t" ' becomes
                     // C:\t.
                     v = v.Trim().Trim('"').Trim();
-                    outV.Add(v.Length > 0 ? v : null);
+                    values.Add(v.Length > 0 ? v : null);
                     continue;
                 }
                 if (Is(a, name))
@@ -79,17 +79,17 @@ namespace BrisaZo.Desktop.Setup
                     if (next != null && !IsFlagWord(next))
                     {
                         var v = next.Trim().Trim('"').Trim();
-                        outV.Add(v.Length > 0 ? v : null);
+                        values.Add(v.Length > 0 ? v : null);
                         // Skip the consumed value so it is never read as a flag itself.
                         i++;
                     }
                     else
                     {
-                        outV.Add(null);
+                        values.Add(null);
                     }
                 }
             }
-            return outV;
+            return values;
         }
 
         /// <summary>The first value the flag claims that is not empty, or null.</summary>
