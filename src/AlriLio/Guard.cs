@@ -29,11 +29,11 @@ namespace AlriLio {
       if (!SetupArgs.IsFullPath (path)) return "not a full path";
       var n = SetupArgs.Norm (path);
       if (n == null || SetupArgs.IsRoot (n)) return "a drive or file-system root";
-      if (new[] { c.LocalRoot, c.RoamingRoot, c.TempRoot, c.Profile }.Any (r => P.Under (r, path)))
+      if (new[] { c.LocalRoot, c.RoamingRoot, c.TempRoot, c.Profile }.Any (r => Paths.Under (r, path)))
         return "a root folder of this user, or above one";
-      if (P.Same (path, Kit.Desktop (c)) || P.Same (path, Kit.StartMenu (c))) return "the Desktop or Start Menu folder";
-      if (Kit.SystemFolders ().Any (f => P.Same (path, f))) return "a system folder";
-      if (c.Sandbox && !P.Under (path, c.InstallDir) && (c.TestRoot == null || !P.Under (path, c.TestRoot)))
+      if (Paths.Same (path, Kit.Desktop (c)) || Paths.Same (path, Kit.StartMenu (c))) return "the Desktop or Start Menu folder";
+      if (Kit.SystemFolders ().Any (f => Paths.Same (path, f))) return "a system folder";
+      if (c.Sandbox && !Paths.Under (path, c.InstallDir) && (c.TestRoot == null || !Paths.Under (path, c.TestRoot)))
         return "outside the test folders";
       return null;
     }
@@ -45,9 +45,9 @@ namespace AlriLio {
 
     // The elevated copy takes only this app's own folders and files.
     public bool Adopt (string path) {
-      return !Blocked (path) && (IsOwnedDir (path) || files.Any (f => P.Same (f, path)));
+      return !Blocked (path) && (IsOwnedDir (path) || files.Any (f => Paths.Same (f, path)));
     }
 
-    public bool IsOwnedDir (string path) { return folders.Any (d => P.Under (path, d)); }
+    public bool IsOwnedDir (string path) { return folders.Any (d => Paths.Under (path, d)); }
   }
 }

@@ -38,7 +38,7 @@ namespace AlriLio {
         for (int i = 0; i < all.Length; i++) {
           if (stop) {
             Undo ();
-            Log.W ("install cancelled");
+            Log.Write ("install cancelled");
             res.State = "cancelled";
             return res;
           }
@@ -67,11 +67,11 @@ namespace AlriLio {
         Directory.CreateDirectory (c.StateDir);
         File.WriteAllText (Kit.ManifestPath (c), new JavaScriptSerializer ().Serialize (man));
 
-        Log.W ("install done: " + copied.Count + " files in " + c.InstallDir);
+        Log.Write ("install done: " + copied.Count + " files in " + c.InstallDir);
         Rep (100, "Done", "");
         res.State = "finished";
       } catch (Exception ex) {
-        Log.W ("install failed: " + ex.Message);
+        Log.Write ("install failed: " + ex.Message);
         res.State = "failed";
         res.Message = ex.Message;
       }
@@ -88,10 +88,10 @@ namespace AlriLio {
 
     void Undo () {
       foreach (var f in copied) {
-        try { File.Delete (f); } catch (Exception ex) { Log.W ("undo " + f + " " + ex.Message); }
+        try { File.Delete (f); } catch (Exception ex) { Log.Write ("undo " + f + " " + ex.Message); }
       }
       foreach (var d in made.OrderByDescending (x => x.Length)) {
-        try { Directory.Delete (d, false); } catch (Exception ex) { Log.W ("undo " + d + " " + ex.Message); }
+        try { Directory.Delete (d, false); } catch (Exception ex) { Log.Write ("undo " + d + " " + ex.Message); }
       }
     }
 
@@ -108,7 +108,7 @@ namespace AlriLio {
         link.GetType ().InvokeMember ("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
         return true;
       } catch (Exception ex) {
-        Log.W ("shortcut " + lnk + " not made: " + ex.Message);
+        Log.Write ("shortcut " + lnk + " not made: " + ex.Message);
         return false;
       }
     }

@@ -31,14 +31,14 @@ namespace AlriLio {
 
     public static bool InProtected (Cfg c, string path) {
       return path.StartsWith ("HKLM\\", StringComparison.OrdinalIgnoreCase) ||
-          SystemFolders ().Any (f => P.Under (path, f));
+          SystemFolders ().Any (f => Paths.Under (path, f));
     }
 
     public static List<string> KnownFolders (Cfg c) {
       var all = new List<string> ();
       foreach (var d in new[] { c.InstallDir, Path.Combine (Path.Combine (c.LocalRoot, "Programs"), "BrisaZo"),
           Path.Combine (c.LocalRoot, "BrisaZo"), c.StateDir }) {
-        if (!string.IsNullOrEmpty (d) && !all.Any (x => P.Same (x, d))) all.Add (d);
+        if (!string.IsNullOrEmpty (d) && !all.Any (x => Paths.Same (x, d))) all.Add (d);
       }
       return all;
     }
@@ -107,10 +107,10 @@ namespace AlriLio {
         using (q.GetResponse ()) return "released";
       } catch (WebException ex) {
         if (ex.Response != null) { ex.Response.Close (); return "refused"; }
-        Log.W ("licence server: " + ex.Message);
+        Log.Write ("licence server: " + ex.Message);
         return "unreachable";
       } catch (Exception ex) {
-        Log.W ("licence server: " + ex.Message);
+        Log.Write ("licence server: " + ex.Message);
         return "unreachable";
       }
     }
@@ -126,7 +126,7 @@ namespace AlriLio {
   }
 
   // Paths compared the way the command-line contract compares them.
-  static class P {
+  static class Paths {
     public static bool Same (string a, string b) {
       var x = SetupArgs.Norm (a);
       return x != null && x == SetupArgs.Norm (b);
@@ -146,7 +146,7 @@ namespace AlriLio {
 
     public static void Init (Cfg c) { File = Path.Combine (c.TempRoot, "RENBEBEX-Setup.log"); }
 
-    public static void W (string text) {
+    public static void Write (string text) {
       if (File == null) return;
       lock (gate) {
         try {

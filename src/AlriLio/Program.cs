@@ -18,7 +18,7 @@ namespace AlriLio {
         return SetupArgs.GuardExitCode;
       }
       Log.Init (c);
-      Log.W ("setup started: " + string.Join (" ", args));
+      Log.Write ("setup started: " + string.Join (" ", args));
       // The elevated copy: exactly the items it was handed, and its result back.
       if (c.Elevated && c.ElevItems != null) {
         var items = new JavaScriptSerializer ().Deserialize<List<string>> (File.ReadAllText (c.ElevItems));
@@ -26,7 +26,7 @@ namespace AlriLio {
       }
       if (c.Uninstall && !c.Elevated && !c.Relocated && Relocate (c, args)) return 0;
       if (c.Silent) {
-        Action<int, string, string> progress = (pc, label, item) => Log.W (pc + "% " + label + " " + item);
+        Action<int, string, string> progress = (pc, label, item) => Log.Write (pc + "% " + label + " " + item);
         if (c.Uninstall) return Finish (c.ResultFile, new Uninstaller (c, progress).Run ());
         var res = new Installer (c, progress).Run ();
         Write (c.ResultFile, res);
@@ -49,7 +49,7 @@ namespace AlriLio {
     // An uninstall does not run from the folder it removes: a copy in Temp does the work.
     static bool Relocate (Cfg c, string[] args) {
       var exe = Application.ExecutablePath;
-      if (!P.Under (exe, c.InstallDir)) return false;
+      if (!Paths.Under (exe, c.InstallDir)) return false;
       var dir = Path.GetFullPath (Path.Combine (c.TempRoot, "RENBEBEX-Uninstall-" + Guid.NewGuid ().ToString ("N").Substring (0, 8)));
       Directory.CreateDirectory (dir);
       var from = Path.GetDirectoryName (exe);
@@ -63,7 +63,7 @@ namespace AlriLio {
       var a = args.Concat (new[] { "--relocated" }).Select (x => "\"" + x.Replace ("\"", "") + "\"");
       Process.Start (new ProcessStartInfo (Path.Combine (dir, Path.GetFileName (exe)), string.Join (" ", a.ToArray ())) {
         UseShellExecute = false });
-      Log.W ("uninstall handed to the copy in " + dir);
+      Log.Write ("uninstall handed to the copy in " + dir);
       return true;
     }
   }

@@ -34,12 +34,12 @@ namespace AlriLio {
     /// A path counts as handled by elevation when it is inside a queued item or contains one, so
     /// neither the retry nor the restart list touches it.
     /// </summary>
-    bool Elev (string p) { return needElev.Any (n => P.Under (n, p) || P.Under (p, n)); }
+    bool Elev (string p) { return needElev.Any (n => Paths.Under (n, p) || Paths.Under (p, n)); }
 
     void Fail (string path, Exception ex) {
       if (WantsAdmin (path, ex)) {
         if (!needElev.Contains (path)) needElev.Add (path);
-        Log.W ("needs administrator " + path);
+        Log.Write ("needs administrator " + path);
       } else {
         locked.Add (path);
       }
@@ -72,8 +72,8 @@ namespace AlriLio {
         foreach (var f in man.folders) {
           // Manifest folders are added only if they pass OwnLeaf, are not Temp folders, which go
           // after exit, and are not already listed.
-          if (Kit.OwnLeaf (c, f) && !Kit.TempFolders (c).Any (t => P.Same (t, f)) &&
-              !names.Any (x => P.Same (x, f))) names.Add (f);
+          if (Kit.OwnLeaf (c, f) && !Kit.TempFolders (c).Any (t => Paths.Same (t, f)) &&
+              !names.Any (x => Paths.Same (x, f))) names.Add (f);
         }
       }
       // where the installer put the app is the most likely place of all
@@ -81,7 +81,7 @@ namespace AlriLio {
       foreach (var d in new[] { reg, man == null ? null : man.installDir }) {
         if (string.IsNullOrEmpty (d) || !Kit.OwnLeaf (c, d)) continue;
         // The install location goes first.
-        if (!names.Any (x => P.Same (x, d))) names.Insert (0, d);
+        if (!names.Any (x => Paths.Same (x, d))) names.Insert (0, d);
       }
       try {
         // anything left by an installer, updater, repair, or an older name
@@ -92,14 +92,14 @@ namespace AlriLio {
             // Only these exact names are taken, though the search pattern matches more.
             if (n == "BrisaZo" || n == "BrisaZo.setup-old" ||
                 n == "BrisaZo.setup-new") {
-              if (!names.Any (x => P.Same (x, d))) names.Add (d);
+              if (!names.Any (x => Paths.Same (x, d))) names.Add (d);
             }
           }
         }
       } catch { }
       // The settings folder is moved to the end; Run skips it in each pass and removes it on its
       // own after elevation and the leftover checks.
-      int sp = names.FindIndex (x => P.Same (x, c.StateDir));
+      int sp = names.FindIndex (x => Paths.Same (x, c.StateDir));
       if (sp >= 0) { var d = names[sp]; names.RemoveAt (sp); names.Add (d); }
       return names;
     }
@@ -112,14 +112,14 @@ namespace AlriLio {
       var files = Kit.KnownFiles (c);
       if (man != null) {
         foreach (var f in man.files)
-          if (Kit.OwnFile (f) && !files.Any (x => P.Same (x, f))) files.Add (f);
+          if (Kit.OwnFile (f) && !files.Any (x => Paths.Same (x, f))) files.Add (f);
       }
 
       Rep (8, "Closing The App", "");
       StopApp (dirs);
       Rep (14, "Releasing The Seat Of This PC", "");
       r.Seat = Kit.ReleaseSeat (c);
-      Log.W ("seat " + r.Seat);
+      Log.Write ("seat " + r.Seat);
       Rep (20, "Removing Shortcuts", "");
       foreach (var f in files) {
         Rep (20, "Removing Shortcuts", f);
@@ -130,7 +130,7 @@ namespace AlriLio {
 
       var state = c.StateDir;
       for (int i = 0; i < dirs.Count; i++) {
-        if (P.Same (dirs[i], state)) continue;
+        if (Paths.Same (dirs[i], state)) continue;
         // Progress runs from 34 up to below 78; with 5 folders, i = 2 gives 34 + 88 / 5 = 51 in
         // integer division.
         Rep (34 + 44 * i / Math.Max (1, dirs.Count), "Removing Files", dirs[i]);
@@ -139,7 +139,7 @@ namespace AlriLio {
       Rep (80, "Checking For Leftovers", "");
       // a second scan picks up folders that only became known after the first pass
       foreach (var d in Targets()) {
-        if (P.Same (d, state)) continue;
+        if (Paths.Same (d, state)) continue;
         if (Directory.Exists (d) || File.Exists (d)) RemoveTree (d);
       }
       foreach (var f in files) if (File.Exists (f)) RemoveShortcut (f);
@@ -152,7 +152,7 @@ namespace AlriLio {
       if (r.Elevations > 0) {
         // the elevated copy found its own list; pick up anything it missed
         foreach (var d in Targets ()) {
-          if (!P.Same (d, state) && Exists (d)) RemoveTree (d);
+          if (!Paths.Same (d, state) && Exists (d)) RemoveTree (d);
         }
       }
 
@@ -172,7 +172,7 @@ namespace AlriLio {
           StringComparison.Ordinal) && !g.Blocked (own)) after.Add (own);
       DeleteAfterExit ();
 
-      Log.W ("uninstall done: removed " + r.Removed + ", pending " + r.Pending.Count +
+      Log.Write ("uninstall done: removed " + r.Removed + ", pending " + r.Pending.Count +
           ", skipped " + r.Skipped.Count + ", failed " + r.Failed.Count);
       Rep (100, "Done", "");
       return r;
@@ -230,7 +230,7 @@ namespace AlriLio {
       }
       if (c.Silent && !c.TestElevate) {
         r.NeedsAdmin.AddRange (list);
-        Log.W ("silent: not prompting for administrator rights");
+        Log.Write ("silent: not prompting for administrator rights");
         return;
       }
       Rep (90, "Asking For Permission", "");
@@ -269,7 +269,7 @@ namespace AlriLio {
         r.Elevations++;
         using (var h = Process.Start (psi)) {
           // Waits up to 300000 ms, five minutes.
-          if (h == null || !h.WaitForExit (300000)) Log.W ("elevated helper did not finish");
+          if (h == null || !h.WaitForExit (300000)) Log.Write ("elevated helper did not finish");
         }
         // Only counts and lists are merged; NeedsAdmin is rebuilt below from what still exists.
         if (File.Exists (result)) {
@@ -280,9 +280,9 @@ namespace AlriLio {
           r.Failed.AddRange (u.Failed);
         }
       } catch (Win32Exception ex) {
-        Log.W ("administrator prompt not accepted " + ex.NativeErrorCode);
+        Log.Write ("administrator prompt not accepted " + ex.NativeErrorCode);
       } catch (Exception ex) {
-        Log.W ("elevated helper failed " + ex.Message);
+        Log.Write ("elevated helper failed " + ex.Message);
       }
       // Anything still present and not waiting for a restart is reported as needing administrator
       // rights.
@@ -311,7 +311,7 @@ namespace AlriLio {
           p.Kill ();
           p.WaitForExit (3000);
         } catch (Exception ex) {
-          Log.W ("could not end process " + p.Id + " " + ex.Message);
+          Log.Write ("could not end process " + p.Id + " " + ex.Message);
         }
       }
       // A short pause lets the ended processes release their files before deletion starts.
@@ -327,7 +327,7 @@ namespace AlriLio {
           if (p.Id == own) continue;
           string path = p.MainModule.FileName;
           // Only copies running from a target folder and not blocked by the guard are ended.
-          if (dirs.Any (d => P.Under (path, d)) && !g.Blocked (path)) result.Add (p);
+          if (dirs.Any (d => Paths.Under (path, d)) && !g.Blocked (path)) result.Add (p);
         } catch { }
       }
       return result;
@@ -341,7 +341,7 @@ namespace AlriLio {
       // A shortcut whose target is missing is removed; one pointing to an existing program outside
       // this app is kept.
       if (target != null && File.Exists (target) &&
-          !P.Under (target, c.InstallDir) && !g.IsOwnedDir (target)) {
+          !Paths.Under (target, c.InstallDir) && !g.IsOwnedDir (target)) {
         r.Skipped.Add (f + " (points to another program)");
         return;
       }
@@ -383,14 +383,14 @@ namespace AlriLio {
               int e = exe.IndexOf (".exe", StringComparison.OrdinalIgnoreCase);
               if (e > 0) exe = exe.Substring (0, e + 4);
             }
-            if (dirs.Any (d => P.Under (exe, d)) && !g.Blocked (exe)) {
+            if (dirs.Any (d => Paths.Under (exe, d)) && !g.Blocked (exe)) {
               k.DeleteValue (name, false);
               r.Removed++;
             } else r.Skipped.Add ("Run value " + name + " (starts another program)");
           }
         }
       } catch (Exception ex) {
-        Log.W ("startup entries: " + ex.Message);
+        Log.Write ("startup entries: " + ex.Message);
       }
     }
 
@@ -421,7 +421,7 @@ namespace AlriLio {
               continue;
             }
             // A key whose InstallLocation lies outside every target folder is left alone.
-            if (il != null && !dirs.Any (d => P.Under (il, d))) {
+            if (il != null && !dirs.Any (d => Paths.Under (il, d))) {
               r.Skipped.Add ("HKCU\\" + k + " (another location)");
               continue;
             }
@@ -430,7 +430,7 @@ namespace AlriLio {
           Registry.CurrentUser.DeleteSubKeyTree (k, false);
           r.Removed++;
         } catch (Exception ex) {
-          Log.W ("registry " + k + ": " + ex.Message);
+          Log.Write ("registry " + k + ": " + ex.Message);
           r.Failed.Add ("HKCU\\" + k);
         }
       }
@@ -462,7 +462,7 @@ namespace AlriLio {
         // The parent goes only when it has no subkeys and no values left.
         if (empty) Registry.CurrentUser.DeleteSubKey ("Software\\brisazo", false);
       } catch (Exception ex) {
-        Log.W ("old installer key: " + ex.Message);
+        Log.Write ("old installer key: " + ex.Message);
       }
     }
 
@@ -500,7 +500,7 @@ namespace AlriLio {
           r.Removed++;
         }
       } catch (Exception ex) {
-        Log.W ("registry HKLM\\" + key + ": " + ex.Message);
+        Log.Write ("registry HKLM\\" + key + ": " + ex.Message);
         // The failure is queued with its "HKLM\" prefix so Elevate and RunItems can tell it from a
         // file path.
         if (WantsAdmin ("HKLM\\" + key, ex)) {
@@ -519,7 +519,7 @@ namespace AlriLio {
         File.Delete (f);
         r.Removed++;
       } catch (Exception ex) {
-        Log.W ("locked " + f + " " + ex.Message);
+        Log.Write ("locked " + f + " " + ex.Message);
         Fail (f, ex);
       }
     }
@@ -528,7 +528,7 @@ namespace AlriLio {
     void RemoveTree (string path) {
       if (!Exists (path)) return;
       string why;
-      if (!g.Check (path, out why)) { r.Skipped.Add (path + " (" + why + ")"); Log.W ("refused " + path + ": " + why); return; }
+      if (!g.Check (path, out why)) { r.Skipped.Add (path + " (" + why + ")"); Log.Write ("refused " + path + ": " + why); return; }
       if (File.Exists (path)) { RemoveFile (path); return; }
       Inner (path);
     }
@@ -556,7 +556,7 @@ namespace AlriLio {
             File.Delete (entry);
             r.Removed++;
           } catch (Exception ex) {
-            Log.W ("locked " + entry + " " + ex.Message);
+            Log.Write ("locked " + entry + " " + ex.Message);
             Fail (entry, ex);
             all = false;
           }
@@ -567,13 +567,13 @@ namespace AlriLio {
             Directory.Delete (dir, false);
             r.Removed++;
           } catch (Exception ex) {
-            Log.W ("locked folder " + dir + " " + ex.Message);
+            Log.Write ("locked folder " + dir + " " + ex.Message);
             Fail (dir, ex);
             all = false;
           }
         } else if (!Elev (dir)) locked.Add (dir);
       } catch (Exception ex) {
-        Log.W ("could not remove " + dir + " " + ex.Message);
+        Log.Write ("could not remove " + dir + " " + ex.Message);
         Fail (dir, ex);
         all = false;
       }
@@ -597,7 +597,7 @@ namespace AlriLio {
             Directory.Delete (p, false);
             r.Removed++;
           } catch (Exception ex) {
-            Log.W ("still locked " + p + " " + ex.Message);
+            Log.Write ("still locked " + p + " " + ex.Message);
             Fail (p, ex);
           }
         }

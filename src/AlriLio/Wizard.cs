@@ -50,7 +50,7 @@ namespace AlriLio {
           page = true;
           web.CoreWebView2.Navigate (new Uri (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "setup.html")).AbsoluteUri);
         } catch (Exception ex) {
-          Log.W ("WebView2 could not start: " + ex);
+          Log.Write ("WebView2 could not start: " + ex);
           Controls.Clear ();
           Controls.Add (new Label { Dock = DockStyle.Fill, Padding = new Padding (24),
             Text = "The setup page could not be shown: WebView2 could not start.\n\n" + ex.GetType ().Name + ": " + ex.Message });
@@ -81,7 +81,7 @@ namespace AlriLio {
         Process.Start (new ProcessStartInfo (target) { UseShellExecute = true });
         return true;
       } catch (Exception ex) {
-        Log.W ("could not open " + target + ": " + ex.Message);
+        Log.Write ("could not open " + target + ": " + ex.Message);
         return false;
       }
     }
@@ -97,7 +97,7 @@ namespace AlriLio {
       try {
         v = Call (name, args != null && args.Count > 0 ? args[0] : null);
       } catch (Exception ex) {
-        Log.W (name + " failed: " + ex.Message);
+        Log.Write (name + " failed: " + ex.Message);
       }
       return json.Serialize (new { t = "r", id = m["id"], v });
     }
