@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace AlriLio {
   // The install manifest, StateDir/manifest.json: what the install left behind.
-  class UMan {
+  class Manifest {
     public string installDir;
     public List<string> folders = new List<string> ();
     public List<string> files = new List<string> ();
@@ -10,7 +10,7 @@ namespace AlriLio {
   }
 
   // What an uninstall did; the elevated copy hands it back as result.json.
-  class UResult {
+  class UninstallResult {
     public string Seat;
     public int Removed, Elevations;
     public List<string> Pending = new List<string> ();

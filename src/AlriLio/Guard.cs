@@ -9,7 +9,7 @@ namespace AlriLio {
     readonly Cfg c;
     readonly List<string> folders, files;
 
-    public Guard (Cfg cfg, UMan man) {
+    public Guard (Cfg cfg, Manifest man) {
       c = cfg;
       folders = Kit.KnownFolders (c);
       files = Kit.KnownFiles (c);

@@ -51,7 +51,7 @@ namespace AlriLio {
         }
 
         Rep (84, "Creating Shortcuts", "");
-        var man = new UMan { installDir = c.InstallDir, folders = { c.InstallDir }, registryKeys = { "HKCU\\" + c.RegKey } };
+        var man = new Manifest { installDir = c.InstallDir, folders = { c.InstallDir }, registryKeys = { "HKCU\\" + c.RegKey } };
         foreach (var f in Kit.KnownFiles (c)) {
           Rep (84, "Creating Shortcuts", f);
           if (MakeShortcut (f, Path.Combine (c.InstallDir, "BrisaZo.exe"))) man.files.Add (f);

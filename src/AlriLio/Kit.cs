@@ -83,9 +83,9 @@ namespace AlriLio {
 
     public static string ManifestPath (Cfg c) { return Path.Combine (c.StateDir, "manifest.json"); }
 
-    public static UMan Load (Cfg c) {
+    public static Manifest Load (Cfg c) {
       try {
-        var m = new JavaScriptSerializer ().Deserialize<UMan> (File.ReadAllText (ManifestPath (c)));
+        var m = new JavaScriptSerializer ().Deserialize<Manifest> (File.ReadAllText (ManifestPath (c)));
         if (m == null) return null;
         m.folders = m.folders ?? new List<string> ();
         m.files = m.files ?? new List<string> ();

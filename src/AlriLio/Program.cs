@@ -37,7 +37,7 @@ namespace AlriLio {
       return 0;
     }
 
-    static int Finish (string file, UResult r) {
+    static int Finish (string file, UninstallResult r) {
       Write (file, r);
       return r.Failed.Count == 0 && r.NeedsAdmin.Count == 0 ? 0 : 1;
     }

@@ -16,9 +16,9 @@ namespace AlriLio {
     readonly List<string> locked = new List<string> ();
     readonly List<string> after = new List<string> ();
     readonly List<string> needElev = new List<string> ();
-    readonly UResult r = new UResult ();
+    readonly UninstallResult r = new UninstallResult ();
     Guard g;
-    UMan man;
+    Manifest man;
     bool Admin { get { return c.Elevated || !c.Sandbox && Kit.IsAdmin (); } }
 
     // This failure marks the folder as one an elevated helper should retry.
@@ -104,7 +104,7 @@ namespace AlriLio {
       return names;
     }
 
-    public UResult Run () {
+    public UninstallResult Run () {
       Rep (3, "Preparing", "");
       man = Kit.Load (c);
       g = new Guard (c, man);
@@ -179,7 +179,7 @@ namespace AlriLio {
     }
 
     // The elevated copy's own pass: exactly the items given to it, nothing else.
-    public UResult RunItems (List<string> items) {
+    public UninstallResult RunItems (List<string> items) {
       man = Kit.Load (c);
       g = new Guard (c, man);
       // Longest paths first, so children go before their parents.
@@ -273,7 +273,7 @@ namespace AlriLio {
         }
         // Only counts and lists are merged; NeedsAdmin is rebuilt below from what still exists.
         if (File.Exists (result)) {
-          var u = new JavaScriptSerializer ().Deserialize<UResult> (File.ReadAllText (result));
+          var u = new JavaScriptSerializer ().Deserialize<UninstallResult> (File.ReadAllText (result));
           r.Removed += u.Removed;
           r.Pending.AddRange (u.Pending);
           r.Skipped.AddRange (u.Skipped);

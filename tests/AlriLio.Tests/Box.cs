@@ -32,7 +32,7 @@ namespace AlriLio.Tests {
     }
 
     public void Manifest (params string[] folders) {
-      Write ("Roaming/BrisaZo/manifest.json", new JavaScriptSerializer ().Serialize (new UMan { installDir = Install, folders = folders.ToList () }));
+      Write ("Roaming/BrisaZo/manifest.json", new JavaScriptSerializer ().Serialize (new Manifest { installDir = Install, folders = folders.ToList () }));
     }
 
     // The built program, started as its users start it.

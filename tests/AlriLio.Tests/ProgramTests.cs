@@ -27,13 +27,13 @@ namespace AlriLio.Tests {
         Assert.Equal (0, b.Run (b.Sandbox ("--silent", "--source-dir=" + b["src"]), out err));
         Assert.Equal ("finished", b.Result<InstallResult> ().State);
         Assert.True (File.Exists (b.Install + "/data/a.txt"));
-        var man = new JavaScriptSerializer ().Deserialize<UMan> (File.ReadAllText (b["Roaming/BrisaZo/manifest.json"]));
+        var man = new JavaScriptSerializer ().Deserialize<Manifest> (File.ReadAllText (b["Roaming/BrisaZo/manifest.json"]));
         Assert.Equal (b.Install, man.installDir);
         using (var k = Registry.CurrentUser.OpenSubKey ("Software\\RENBEBEX-Setup-Test\\BrisaZo"))
           Assert.Equal (b.Install, k.GetValue ("InstallLocation"));
 
         Assert.Equal (0, b.Run (b.Sandbox ("--silent", "--uninstall", "--test-server=" + s.Url), out err));
-        var r = b.Result<UResult> ();
+        var r = b.Result<UninstallResult> ();
         Assert.Equal ("refused", r.Seat);
         Assert.Empty (r.Failed);
         Assert.False (Directory.Exists (b.Install));
@@ -62,7 +62,7 @@ namespace AlriLio.Tests {
         try {
           string err;
           Assert.Equal (0, b.Run (b.Install + "/AlriLio.exe", b.Sandbox ("--uninstall", "--silent", "--test-server=" + s.Url), out err));
-          var r = b.Result<UResult> ();
+          var r = b.Result<UninstallResult> ();
           Assert.Single (Directory.GetDirectories (b["Temp"], "RENBEBEX-Uninstall-*"));
           Assert.Equal ("refused", r.Seat);
           Assert.Contains (outside + " (outside the test folders)", r.Skipped);
@@ -84,7 +84,7 @@ namespace AlriLio.Tests {
         b.Manifest (b["Local/BrisaZo-cache"]);
         string err;
         Assert.Equal (0, b.Run (b.Sandbox ("--uninstall", "--silent", "--test-elevate", "--test-deny=BrisaZo-cache"), out err));
-        var r = b.Result<UResult> ();
+        var r = b.Result<UninstallResult> ();
         Assert.Equal (1, r.Elevations);
         Assert.Empty (r.NeedsAdmin);
         Assert.False (Directory.Exists (b["Local/BrisaZo-cache"]));

@@ -33,7 +33,7 @@ namespace AlriLio.Tests {
     [Fact]
     public void The_uninstall_guard_keeps_to_the_apps_places () {
       var c = new Cfg (new[] { "--install-dir=Z:/g/Local/Programs/BrisaZo", "--test-root=Z:/g" });
-      var g = new Guard (c, new UMan { folders = { "Z:/g/Local/BrisaZo-cache", "Z:/g/Local/Other" } });
+      var g = new Guard (c, new Manifest { folders = { "Z:/g/Local/BrisaZo-cache", "Z:/g/Local/Other" } });
       string why;
       foreach (var p in new[] { "g/Local/BrisaZo", "Z:/", "Z:/g", "Z:/g/Local", "Z:/g/Profile/Desktop",
           "Z:/g/Roaming/Microsoft/Windows/Start Menu/Programs", "Z:/h/BrisaZo" })
@@ -51,7 +51,7 @@ namespace AlriLio.Tests {
         foreach (var f in new[] { "Local/Programs/BrisaZo/BrisaZo.exe", "Local/Programs/BrisaZo.setup-old/x", "Local/Programs/BrisaZo-beta/x",
             "Local/BrisaZo-cache/x", "Local/Other/x", "Temp/BrisaZo-tmp/x" })
           b.Write (f);
-        var man = new UMan { installDir = b.Install, folders = { b["Local/BrisaZo-cache"], b["Local/Other"], b["Temp/BrisaZo-tmp"] } };
+        var man = new Manifest { installDir = b.Install, folders = { b["Local/BrisaZo-cache"], b["Local/Other"], b["Temp/BrisaZo-tmp"] } };
         var keys = new Dictionary<string, string[]> {
           { "Software\\RENBEBEX-Setup-Test\\BrisaZo-other", new[] { "Other", b.Install } },
           { "Software\\RENBEBEX-Setup-Test\\BrisaZo-moved", new[] { "BrisaZo", b["Local/Other"] } } };
@@ -71,7 +71,7 @@ namespace AlriLio.Tests {
         // The licence server is reached through a proxy of this machine where nothing listens.
         var proxy = WebRequest.DefaultWebProxy;
         WebRequest.DefaultWebProxy = new WebProxy ("http://127.0.0.1:9");
-        UResult r;
+        UninstallResult r;
         try {
           r = new Uninstaller (c, null).Run ();
         } finally {
