@@ -106,8 +106,7 @@ namespace AlriLio {
 
     public UninstallResult Run () {
       Rep (3, "Preparing", "");
-      man = Kit.Load (c);
-      g = new Guard (c, man);
+      Prepare ();
       var dirs = Targets ();
       var files = Kit.KnownFiles (c);
       if (man != null) {
@@ -180,8 +179,7 @@ namespace AlriLio {
 
     // The elevated copy's own pass: exactly the items given to it, nothing else.
     public UninstallResult RunItems (List<string> items) {
-      man = Kit.Load (c);
-      g = new Guard (c, man);
+      Prepare ();
       // Longest paths first, so children go before their parents.
       foreach (var d in items.OrderByDescending (x => x.Length)) {
         if (d.StartsWith ("HKLM\\", StringComparison.OrdinalIgnoreCase)) {
@@ -209,6 +207,7 @@ namespace AlriLio {
       StopApp (Targets ());
     }
 
+    // The manifest and the guard built from it, read afresh for each pass.
     void Prepare () {
       man = Kit.Load (c);
       g = new Guard (c, man);
