@@ -50,7 +50,7 @@ namespace AlriLio {
     static bool Relocate (Cfg c, string[] args) {
       var exe = Application.ExecutablePath;
       if (!Paths.Under (exe, c.InstallDir)) return false;
-      var dir = Path.GetFullPath (Path.Combine (c.TempRoot, "RENBEBEX-Uninstall-" + Guid.NewGuid ().ToString ("N").Substring (0, 8)));
+      var dir = Path.GetFullPath (Uninstaller.HelperDir (c));
       Directory.CreateDirectory (dir);
       var from = Path.GetDirectoryName (exe);
       // WebView2's loader lies below, in runtimes/<platform>/native.

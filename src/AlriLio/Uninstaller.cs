@@ -213,6 +213,12 @@ namespace AlriLio {
       g = new Guard (c, man);
     }
 
+    // A new helper folder in Temp, for the relocated copy or the elevated exchange. Eight hex
+    // characters of a new Guid make the folder name unique.
+    public static string HelperDir (Cfg c) {
+      return Path.Combine (c.TempRoot, "RENBEBEX-Uninstall-" + Guid.NewGuid ().ToString ("N").Substring (0, 8));
+    }
+
     // Asks for administrator rights once, passing the list it could not remove.
     void Elevate () {
       // Missing paths are dropped, but HKLM entries are kept because Exists only looks at the file
@@ -233,8 +239,7 @@ namespace AlriLio {
         return;
       }
       Rep (90, "Asking For Permission", "");
-      // Eight hex characters of a new Guid make the folder name unique per prompt.
-      string dir = Path.Combine (c.TempRoot, "RENBEBEX-Uninstall-" + Guid.NewGuid ().ToString ("N").Substring (0, 8));
+      string dir = HelperDir (c);
       string items = Path.Combine (dir, "items.json");
       string result = Path.Combine (dir, "result.json");
       try {
